@@ -41,6 +41,7 @@ public class PartyShareFilePickerTests : IDisposable
     [Fact]
     public void CancelledDialogsAreReported()
     {
+        unsetenv("FILE_DIALOG_PATH");
         Assert.Equal((false, "Save was cancelled."), Save(pngBytes));
         Assert.Equal((null, "Open was cancelled."), Open());
     }
